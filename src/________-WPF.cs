@@ -341,7 +341,7 @@ namespace LanleZa
         /// <summary>
         /// Mercator y coordinate for a latitude in degrees: ln(tan(45° + lat/2)).
         /// </summary>
-        static double Merc(double lat) { return Math.Log(Math.Tan(Math.PI / 4 + lat * Math.PI / 360.0)); }
+        internal static double Merc(double lat) { return Math.Log(Math.Tan(Math.PI / 4 + lat * Math.PI / 360.0)); }
     }
 
     /// <summary>一条节日信息：名称 + 公历日期 + 是否带具体时间（带时间代表直播预约）。</summary>
