@@ -142,8 +142,7 @@ namespace LanleZa
                 // A matching non-empty stamp means nothing changed. An empty cloud stamp never
                 // matches, so the renderer is rebuilt on every pull.
                 if (fromCloud.Stamp.Length > 0 && fromCloud.Stamp == Settings.Stamp) return;
-                bool keepRunning = Settings.Enabled;
-                fromCloud.Enabled = keepRunning;
+                fromCloud.Enabled = Settings.Enabled;
                 Settings = fromCloud;
                 // The old window is closed before BuildRenderer, so only one renderer exists at a
                 // time.
@@ -271,10 +270,9 @@ namespace LanleZa
             // The deadline is set before the worker runs, so a failing fetch is still retried only
             // after 30 seconds, and the last count is kept.
             nextScoutProbe = DateTime.Now.AddSeconds(30);
-            Cfg c = mainCfg;
             ThreadPool.QueueUserWorkItem(delegate(object st)
             {
-                try { scoutAltClients = DesktopCloud.FetchScoutAlt(c); } catch { }
+                try { scoutAltClients = DesktopCloud.FetchScoutAlt(mainCfg); } catch { }
             });
         }
 
@@ -284,12 +282,11 @@ namespace LanleZa
             if (mainCfg == null || string.IsNullOrEmpty(mainCfg.CloudUrl)) return;
             if (DateTime.Now < nextReplyPull) return;
             nextReplyPull = DateTime.Now.AddSeconds(45);
-            Cfg c = mainCfg;
             ThreadPool.QueueUserWorkItem(delegate(object st)
             {
                 try
                 {
-                    System.Collections.Generic.HashSet<string> fetched = DesktopCloud.FetchRepliedNotes(c);
+                    System.Collections.Generic.HashSet<string> fetched = DesktopCloud.FetchRepliedNotes(mainCfg);
                     // A null result also keeps the previous set.
                     if (fetched != null) repliedNotes = fetched;
                 }
