@@ -50,7 +50,7 @@ namespace LanleZa
         {
             try
             {
-                BoardState b = JsonSerializer.Deserialize<BoardState>(File.ReadAllText(Path.Combine(dir, "board.json")), new JsonSerializerOptions { IncludeFields = true });
+                BoardState b = JsonSerializer.Deserialize<BoardState>(File.ReadAllText(Path.Combine(dir, "board.json")), Cfg.JsonFields);
                 Regions = b.Regions;
                 Pins = b.Pins;
             }

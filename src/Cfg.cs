@@ -39,6 +39,9 @@ namespace LanleZa
         public int NoteLimit = 5;
         public string BgImage = "";
 
+        // 各个 json 文件共用：键名就是公有字段名
+        internal static readonly JsonSerializerOptions JsonFields = new JsonSerializerOptions { IncludeFields = true };
+
         // 字段全是值类型或字符串，浅拷贝就是一份独立的副本
         public Cfg Clone() { return (Cfg)MemberwiseClone(); }
 
@@ -46,7 +49,7 @@ namespace LanleZa
         public static Cfg Load(string dir)
         {
             Cfg c = null;
-            try { c = JsonSerializer.Deserialize<Cfg>(File.ReadAllText(Path.Combine(dir, "config.json")), new JsonSerializerOptions { IncludeFields = true }); }
+            try { c = JsonSerializer.Deserialize<Cfg>(File.ReadAllText(Path.Combine(dir, "config.json")), JsonFields); }
             catch { }
             return c ?? new Cfg();
         }

@@ -44,7 +44,7 @@ namespace LanleZa
         // 本地文件与云端副本共用的解析
         public static DesktopSettings Parse(string json)
         {
-            return JsonSerializer.Deserialize<DesktopSettings>(json, new JsonSerializerOptions { IncludeFields = true });
+            return JsonSerializer.Deserialize<DesktopSettings>(json, Cfg.JsonFields);
         }
 
         // 每个字段都重设：文件里没有的回到默认值，文件缺失或读不了时全是默认值
